@@ -12,11 +12,10 @@ namespace ObreLio
         // Change it to local machine
         static string path = string.Concat("WinNT://", Environment.MachineName);
         /// <summary>
-        /// Only the first ".exe" match in the lowercased path is replaced, so "App.exe" gives "app"
-        /// plus "Log.txt" beside the executable; a directory containing ".exe" would be rewritten
-        /// too.
+        /// Only the file name is lowercased and its ".exe" replaced, so "App.exe" gives "appLog.txt"
+        /// beside the executable; the folders keep their case.
         /// </summary>
-        static string logPath = Application.ExecutablePath.ToLower().Replace(".exe", "Log.txt");
+        static string logPath = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), Path.GetFileName(Application.ExecutablePath).ToLower().Replace(".exe", "Log.txt"));
 
         [STAThread]
         static void Main(string[] args)
@@ -52,6 +51,8 @@ namespace ObreLio
 
             // Delete group
             if (shouldDelete) DeleteGroups();
+
+            if (shouldPause) Console.ReadLine();
         }
 
         static void CreateGroup()
