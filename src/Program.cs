@@ -86,16 +86,21 @@ namespace ObreLio
         {
             try
             {
-                DirectoryEntry localDirectory = new DirectoryEntry(path);
-                WriteLog("--------- All Windows Groups ---------------");
-                foreach (DirectoryEntry childEntry in localDirectory.Children)
+                using (DirectoryEntry localDirectory = new DirectoryEntry(path))
                 {
-                    // The WinNT provider also returns users and services, so only entries whose
-                    // schema class is "Group" are printed.
-                    if (childEntry.SchemaClassName == "Group")
+                    WriteLog("--------- All Windows Groups ---------------");
+                    foreach (DirectoryEntry childEntry in localDirectory.Children)
                     {
-                        System.Console.WriteLine(childEntry.Name);
-                        WriteLog(childEntry.Name);
+                        using (childEntry)
+                        {
+                            // The WinNT provider also returns users and services, so only entries whose
+                            // schema class is "Group" are printed.
+                            if (childEntry.SchemaClassName == "Group")
+                            {
+                                System.Console.WriteLine(childEntry.Name);
+                                WriteLog(childEntry.Name);
+                            }
+                        }
                     }
                 }
             }
@@ -116,9 +121,11 @@ namespace ObreLio
                     {
                         // Find throws when the group is absent, which lands in the catch and logs
                         // the message instead of stopping the loop.
-                        DirectoryEntry group = localdirectory.Children.Find(g, "group");
-                        localdirectory.Children.Remove(group);
-                        localdirectory.CommitChanges();
+                        using (DirectoryEntry group = localdirectory.Children.Find(g, "group"))
+                        {
+                            localdirectory.Children.Remove(group);
+                            localdirectory.CommitChanges();
+                        }
                         Console.WriteLine("Successfully deleted group " + g);
                     }
                     catch (Exception e)
@@ -155,9 +162,10 @@ namespace ObreLio
         {
             // A new writer in append mode with UTF-16 is opened per message, so each line is on
             // disk even if the process ends abruptly.
-            StreamWriter writer = new StreamWriter(logPath, true, System.Text.Encoding.GetEncoding("Unicode"));
+            StreamWriter writer = null;
             try
             {
+                writer = new StreamWriter(logPath, true, System.Text.Encoding.GetEncoding("Unicode"));
                 writer.WriteLine(text);
                 writer.Flush();
             }
@@ -165,7 +173,7 @@ namespace ObreLio
             { Console.WriteLine(e.Message); }
             finally
             {
-                writer.Close();
+                if (writer != null) writer.Close();
             }
         }
 

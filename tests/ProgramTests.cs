@@ -16,11 +16,11 @@ namespace ObreLio.Tests
             return "obt" + Guid.NewGuid().ToString("N").Substring(0, 8);
         }
 
-        Process Start(string groups, string separator, string args, string user = null)
+        Process Start(string groups, string separator, string args, string user = null, int mode = 511)
         {
             dir = Directory.CreateTempSubdirectory("ObreLio").FullName;
             if (user != null)
-                File.SetUnixFileMode(dir, (UnixFileMode)511); // rwxrwxrwx
+                File.SetUnixFileMode(dir, (UnixFileMode)mode); // 511 is rwxrwxrwx
             foreach (string file in Directory.GetFiles(Bin))
                 File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
             File.WriteAllText(Path.Combine(dir, "ObreLio.exe.config"), "<configuration><appSettings><add key=\"DefualtGroup\" value=\""
@@ -32,9 +32,9 @@ namespace ObreLio.Tests
             return Process.Start(start);
         }
 
-        string Run(string groups, string separator, string args, string user = null)
+        string Run(string groups, string separator, string args, string user = null, int mode = 511)
         {
-            using (Process process = Start(groups, separator, args, user))
+            using (Process process = Start(groups, separator, args, user, mode))
             {
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
@@ -122,6 +122,10 @@ namespace ObreLio.Tests
 
             Assert.Contains("Please run program as administrator", Log());
             Assert.False(Exists(a));
+
+            // Where the log can't be written, the messages go to the console and the run goes on.
+            string[] output = Run(a, ";", "", "nobody", 493).Split('\n'); // rwxr-xr-x
+            Assert.Contains("root", output);
         }
     }
 }
